@@ -628,6 +628,7 @@ namespace IxdaNor
 
         private void TrayTestPrint()
         {
+            SynchronizationContext ui = SynchronizationContext.Current;
             _ = Task.Run(() =>
             {
                 try
@@ -638,7 +639,7 @@ namespace IxdaNor
                 catch (Exception ex)
                 {
                     Log.Write("tray test print failed: " + ex.Message);
-                    _tray.ShowBalloonTip(4000, "Q Billz Printer Bridge", "Test print failed: " + ex.Message, ToolTipIcon.Warning);
+                    ui.Post(_ => _tray.ShowBalloonTip(4000, "Q Billz Printer Bridge", "Test print failed: " + ex.Message, ToolTipIcon.Warning), null);
                 }
             });
         }
