@@ -12,14 +12,14 @@ namespace IxdaNor
         private readonly TableLayoutPanel _table = new TableLayoutPanel { Dock = DockStyle.Fill, ColumnCount = 2, AutoScroll = true, Padding = new Padding(12) };
         private readonly Label _hero = new Label { AutoSize = true, Margin = new Padding(3, 3, 3, 12) };
         private readonly ComboBox _mode = Choice("windows", "network");
-        private readonly ComboBox _printer = Choice(PrintService.InstalledPrinters().Prepend("").ToArray());
+        private readonly ComboBox _printer = Choice("");
         private readonly TextBox _ip = new TextBox { Width = 220 };
         private readonly NumericUpDown _printerPort = PortBox();
         private readonly ComboBox _cols = Choice("auto", "32", "42", "48");
         private readonly CheckBox _drawer = new CheckBox { Text = "Open cash drawer after each receipt", AutoSize = true };
         private readonly CheckBox _labelEnabled = new CheckBox { Text = "Use a label printer", AutoSize = true };
         private readonly ComboBox _labelMode = Choice("windows", "network");
-        private readonly ComboBox _labelPrinter = Choice(PrintService.InstalledPrinters().ToArray());
+        private readonly ComboBox _labelPrinter = Choice();
         private readonly TextBox _labelIp = new TextBox { Width = 220 };
         private readonly NumericUpDown _labelPort = PortBox();
         private readonly TextBox _labelBrand = new TextBox { Width = 220 };
@@ -35,6 +35,9 @@ namespace IxdaNor
             Icon = Program.AppIcon;
             ClientSize = new Size(480, 640);
             StartPosition = FormStartPosition.CenterScreen;
+            string[] printers = PrintService.InstalledPrinters().ToArray();
+            _printer.Items.AddRange(printers);
+            _labelPrinter.Items.AddRange(printers);
 
             _table.Controls.Add(_hero);
             _table.SetColumnSpan(_hero, 2);
