@@ -162,14 +162,21 @@ namespace IxdaNor.Tests
         }
 
         [Fact]
-        public void PreflightAnswersBrowsersAndUnknownPathsAre404()
+        public void PreflightAnswersAllowedOriginsAndUnknownPathsAre404()
         {
-            string preflight = Serve(new BridgeConfig(), "OPTIONS /print", null, "Origin: https://till.example\r\nAccess-Control-Request-Private-Network: true\r\n");
+            BridgeConfig cfg = new BridgeConfig { AllowedOrigins = { "https://till.example" } };
+            string preflight = Serve(cfg, "OPTIONS /print", null, "Origin: https://till.example\r\nAccess-Control-Request-Private-Network: true\r\n");
             Assert.Equal("HTTP/1.1 204 No Content", Status(preflight));
             Assert.Contains("Access-Control-Allow-Origin: https://till.example\r\n", preflight);
             Assert.Contains("Access-Control-Allow-Private-Network: true\r\n", preflight);
             Assert.DoesNotContain("Private-Network", Serve(new BridgeConfig(), "OPTIONS /print"));
             Assert.Equal("HTTP/1.1 404 Not Found", Status(Serve(new BridgeConfig(), "GET /nowhere")));
+            foreach (string request in new[] { "OPTIONS /print", "GET /printers", "POST /test" })
+            {
+                string foreign = Serve(cfg, request, null, "Origin: https://other.example\r\n");
+                Assert.Equal("HTTP/1.1 403 Forbidden", Status(foreign));
+                Assert.DoesNotContain("Access-Control-Allow-Origin", foreign);
+            }
         }
 
         [Fact]
@@ -196,10 +203,12 @@ namespace IxdaNor.Tests
             Field<CheckBox>(form, "_labelEnabled").Checked = true;
             Field<ComboBox>(form, "_labelLanguage").Text = "ZPL";
             Field<NumericUpDown>(form, "_port").Value = newPort;
+            Field<TextBox>(form, "_origins").Text = "https://till.example  http://localhost:3000";
             Field<CheckBox>(form, "_autostart").Checked = true;
             form.Controls[0].Controls.OfType<Button>().Single().PerformClick();
             BridgeConfig saved = BridgeConfig.Load();
             Assert.Equal(new object[] { "network", "127.0.0.1", true, "ZPL", newPort }, new object[] { saved.PrinterMode, saved.PrinterIp, saved.LabelPrinterEnabled, saved.LabelLanguage, saved.Port });
+            Assert.Equal(new[] { "https://till.example", "http://localhost:3000" }, saved.AllowedOrigins);
             // The restarted server accepts on the window's thread, as under the tray's message loop.
             var health = System.Threading.Tasks.Task.Run(() => Request(newPort, "GET /health"));
             while (!health.IsCompleted) Application.DoEvents();

@@ -93,6 +93,8 @@ namespace IxdaNor
         private HttpResponse Route(HttpRequest req)
         {
             BridgeConfig cfg = _config();
+            if (req.Origin != null && !cfg.AllowedOrigins.Contains(req.Origin))
+                return HttpResponse.Json(403, new { ok = false, error = "origin not allowed: " + req.Origin }, null);
             if (req.Method == "OPTIONS")
                 return HttpResponse.Preflight(req.Origin ?? "*");
 
@@ -316,6 +318,7 @@ namespace IxdaNor
         public string LabelBrand { get; set; } = "TSC";
         public string LabelLanguage { get; set; } = "TSPL";
         public int Port { get; set; } = 9723;
+        public List<string> AllowedOrigins { get; set; } = new List<string>();
 
         public static string Dir
         {

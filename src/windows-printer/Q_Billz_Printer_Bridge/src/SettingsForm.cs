@@ -25,6 +25,7 @@ namespace IxdaNor
         private readonly TextBox _labelBrand = new TextBox { Width = 220 };
         private readonly ComboBox _labelLanguage = Choice("TSPL", "ZPL", "EZPL");
         private readonly NumericUpDown _port = PortBox();
+        private readonly TextBox _origins = new TextBox { Width = 220 };
         private readonly CheckBox _autostart = new CheckBox { Text = "Start with Windows", AutoSize = true };
 
         public SettingsForm(BridgeConfig config, BridgeServer server)
@@ -58,6 +59,7 @@ namespace IxdaNor
             Row("Language", _labelLanguage);
             Heading("Bridge");
             Row("Port", _port);
+            Row("Web till origins (space-separated)", _origins);
             Row("", _autostart);
             Button save = new Button { Text = "Save", AutoSize = true };
             save.Click += (_, _) => SaveSettings();
@@ -93,6 +95,7 @@ namespace IxdaNor
             _labelBrand.Text = _config.LabelBrand;
             _labelLanguage.Text = _config.LabelLanguage;
             _port.Value = _config.Port;
+            _origins.Text = string.Join(" ", _config.AllowedOrigins);
             _autostart.Checked = Autostart.IsEnabled();
         }
 
@@ -113,6 +116,7 @@ namespace IxdaNor
             _config.LabelBrand = _labelBrand.Text;
             _config.LabelLanguage = _labelLanguage.Text;
             _config.Port = (int)_port.Value;
+            _config.AllowedOrigins = _origins.Text.Split(new[] { ' ' }, StringSplitOptions.RemoveEmptyEntries).ToList();
             _config.Save();
             Autostart.SetEnabled(_autostart.Checked);
             if (_config.Port != oldPort) _server.Start();
