@@ -19,7 +19,6 @@ namespace IxdaNor.Tests
     {
         private const string Queue = "QBillzTest";
         private const int QueuePort = 9199;
-        private static readonly string LogFile = Path.Combine(BridgeConfig.Dir, "bridge.log");
 
         [Fact]
         public void StartListensAndShowsTrayWithSettingsOnFirstRun()
@@ -54,7 +53,7 @@ namespace IxdaNor.Tests
             cfg.Save();
             TrayContext tray = new TrayContext();
             Click(tray, "Test Print");
-            Assert.True(SpinWait.SpinUntil(() => File.ReadAllText(LogFile).Contains("tray test print failed: No network printer IP configured."), 5000));
+            Assert.True(SpinWait.SpinUntil(() => File.ReadAllText(Log.FilePath).Contains("tray test print failed: No network printer IP configured."), 5000));
             Click(tray, "Exit");
         }
 
@@ -85,7 +84,7 @@ namespace IxdaNor.Tests
                 Assert.StartsWith("HTTP/1.1 200", Serve(cfg, "POST /print", Jobs("invoice_no", "INV-77", "AB", "CD")));
                 Assert.Equal("ABCD", Encoding.ASCII.GetString(printer.Received()));
             }
-            Assert.Contains("printed invoice INV-77 (4 bytes) -> 127.0.0.1:", File.ReadAllText(LogFile));
+            Assert.Contains("printed invoice INV-77 (4 bytes) -> 127.0.0.1:", File.ReadAllText(Log.FilePath));
         }
 
         [Fact]
@@ -113,7 +112,7 @@ namespace IxdaNor.Tests
                 Assert.StartsWith("HTTP/1.1 200", Serve(cfg, "POST /print-label", Jobs("sku", "SKU-9", "L")));
                 Assert.Equal("L", Encoding.ASCII.GetString(printer.Received()));
             }
-            Assert.Contains("printed label SKU-9 (1 bytes)", File.ReadAllText(LogFile));
+            Assert.Contains("printed label SKU-9 (1 bytes)", File.ReadAllText(Log.FilePath));
         }
 
         [Fact]
@@ -186,7 +185,7 @@ namespace IxdaNor.Tests
             BridgeServer server = Start(cfg);
             Assert.Equal("", Send(cfg.Port, new byte[] { 0x16, 0x03, 0x01 }));
             server.Stop();
-            Assert.Contains("rejected connection: received a TLS/HTTPS handshake", File.ReadAllText(LogFile));
+            Assert.Contains("rejected connection: received a TLS/HTTPS handshake", File.ReadAllText(Log.FilePath));
         }
 
         [Fact]
@@ -224,10 +223,10 @@ namespace IxdaNor.Tests
         public void LogRestartsPastOneMegabyte()
         {
             Log.Write("first");
-            File.AppendAllText(LogFile, new string('x', 1000001));
+            File.AppendAllText(Log.FilePath, new string('x', 1000001));
             Log.Write("after restart");
-            Assert.EndsWith("  after restart" + Environment.NewLine, File.ReadAllText(LogFile));
-            Assert.True(new FileInfo(LogFile).Length < 100);
+            Assert.EndsWith("  after restart" + Environment.NewLine, File.ReadAllText(Log.FilePath));
+            Assert.True(new FileInfo(Log.FilePath).Length < 100);
         }
 
         private static string Jobs(string key, string value, params string[] jobs)

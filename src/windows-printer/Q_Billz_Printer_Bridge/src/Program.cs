@@ -360,7 +360,7 @@ namespace IxdaNor
     public static class Log
     {
         private static readonly object Gate = new object();
-        private static string FilePath { get { return Path.Combine(BridgeConfig.Dir, "bridge.log"); } }
+        public static string FilePath { get { return Path.Combine(BridgeConfig.Dir, "bridge.log"); } }
 
         public static void Write(string line)
         {
@@ -375,8 +375,6 @@ namespace IxdaNor
             }
             catch { }
         }
-
-        public static string Path_ { get { return FilePath; } }
     }
 
     public static class PrintService
@@ -603,7 +601,7 @@ namespace IxdaNor
             ContextMenuStrip menu = new ContextMenuStrip();
             menu.Items.Add("Open Settings", null, (_, _) => ShowSettings());
             menu.Items.Add("Test Print", null, (_, _) => TrayTestPrint());
-            menu.Items.Add("Open Log", null, (_, _) => { try { Process.Start("notepad.exe", Log.Path_); } catch { } });
+            menu.Items.Add("Open Log", null, (_, _) => { try { Process.Start("notepad.exe", Log.FilePath); } catch { } });
             menu.Items.Add(new ToolStripSeparator());
             menu.Items.Add("Exit", null, (_, _) => ExitApp());
 
