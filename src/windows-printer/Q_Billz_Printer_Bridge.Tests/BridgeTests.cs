@@ -184,8 +184,8 @@ namespace IxdaNor.Tests
             BridgeConfig cfg = new BridgeConfig();
             BridgeServer server = Start(cfg);
             Assert.Equal("", Send(cfg.Port, new byte[] { 0x16, 0x03, 0x01 }));
+            Assert.True(SpinWait.SpinUntil(() => File.ReadAllText(Log.FilePath).Contains("rejected connection: received a TLS/HTTPS handshake"), 5000));
             server.Stop();
-            Assert.Contains("rejected connection: received a TLS/HTTPS handshake", File.ReadAllText(Log.FilePath));
         }
 
         [Fact]
