@@ -240,7 +240,7 @@ namespace IxdaNor
             return req;
         }
 
-        private static bool LooksLikeHttpStart(byte b) { return b >= (byte)'A' && b <= (byte)'Z'; }
+        private static bool LooksLikeHttpStart(byte b) { return b >= 'A' && b <= 'Z'; }
     }
 
     internal class HttpResponse
@@ -556,8 +556,8 @@ namespace IxdaNor
         {
             try
             {
-                using (Stream ms = typeof(Program).Assembly.GetManifestResourceStream("IxdaNor.AppIcon.ico"))
-                    if (ms != null) return new Icon(ms);
+                using (Stream stream = typeof(Program).Assembly.GetManifestResourceStream("IxdaNor.AppIcon.ico"))
+                    if (stream != null) return new Icon(stream);
             }
             catch { }
             return SystemIcons.Application;
