@@ -6,6 +6,7 @@ using System.Net.Sockets;
 using System.Reflection;
 using System.Text;
 using System.Threading;
+using System.Threading.Tasks;
 using System.Windows.Forms;
 using Xunit;
 
@@ -209,7 +210,7 @@ namespace IxdaNor.Tests
             Assert.Equal(new object[] { "network", "127.0.0.1", true, "ZPL", newPort }, new object[] { saved.PrinterMode, saved.PrinterIp, saved.LabelPrinterEnabled, saved.LabelLanguage, saved.Port });
             Assert.Equal(new[] { "https://till.example", "http://localhost:3000" }, saved.AllowedOrigins);
             // The restarted server accepts on the window's thread, as under the tray's message loop.
-            var health = System.Threading.Tasks.Task.Run(() => Request(newPort, "GET /health"));
+            Task<string> health = Task.Run(() => Request(newPort, "GET /health"));
             while (!health.IsCompleted) Application.DoEvents();
             Assert.Contains("\"mode\":\"network\"", health.Result);
             Assert.True(Autostart.IsEnabled());
@@ -304,7 +305,7 @@ namespace IxdaNor.Tests
 
             public byte[] Received()
             {
-                var accept = _listener.AcceptTcpClientAsync();
+                Task<TcpClient> accept = _listener.AcceptTcpClientAsync();
                 Assert.True(accept.Wait(30000), "nothing reached the printer");
                 using (TcpClient client = accept.Result)
                 using (MemoryStream all = new MemoryStream())
